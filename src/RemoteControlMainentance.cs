@@ -348,11 +348,11 @@ namespace RemoteControl
         {
             NotifyRemoteControlTaskComplete();
 
-            if (args.Tunnel.TunnelID.ApplicationType == TunnelID.RemoteControlType.VNCPort)
+            if (args.Tunnel.TunnelID.ApplicationType == RemoteControlType.VNCPort)
             {
                 ExecuteNow(RemoteControlMainentance.RCType.VNC);
             }
-            if (args.Tunnel.TunnelID.ApplicationType == TunnelID.RemoteControlType.RDP)
+            if (args.Tunnel.TunnelID.ApplicationType == RemoteControlType.RDP)
             {
                 ExecuteNow(RemoteControlMainentance.RCType.RSM);
             }

@@ -1,7 +1,7 @@
 using System;
-using com.branovik.agent.framework;
+using dradaria.agent.framework;
 using System.Collections.Generic;
-using com.branovik.agent.module.tunnel_common;
+using dradaria.agent.module.tunnel_common;
 using System.Diagnostics;
 using System.Threading;
 using System.IO;

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Security.Principal;
 using System.Diagnostics;
-using com.branovik.agent.framework;
+using dradaria.agent.framework;
 using System.Windows.Forms;
 using System.Threading;
-using com.branovik.agent.framework.util;
+using dradaria.agent.framework.util;
 using Microsoft.Win32;
 using log4net;
 using System.IO;
@@ -112,7 +112,7 @@ namespace RemoteControl.ELDETIA
                     Directory.CreateDirectory(destinationFolderPath);
                 }
                 String destinationInstallerPath = Path.Combine(destinationFolderPath, INSTALLER_NAME);
-                com.branovik.agent.framework.util.FileDownloader.Download(downloadURL, destinationInstallerPath);
+                dradaria.agent.framework.util.FileDownloader.Download(downloadURL, destinationInstallerPath);
                 // Only fills in the path when no installer directory was passed to the
                 // constructor.
                 if (installerPath == null)
