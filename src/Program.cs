@@ -1,6 +1,7 @@
 using System;
 using dradaria.agent.framework;
 using dradaria.agent.framework.rpc;
+using dradaria.agent.module.tunnel_common;
 
 namespace RemoteControl
 {
@@ -21,7 +22,10 @@ namespace RemoteControl
         }
 
         /// <summary>
-        /// Carries out one line: config KEY=VALUE, set KEY=VALUE, rsm KEY=VALUE, vnc KEY=VALUE or now.
+        /// Carries out one line: config KEY=VALUE, set KEY=VALUE, rsm KEY=VALUE, vnc KEY=VALUE, now,
+        /// tunnel ID TYPE TARGETHOST TARGETPORT KEYDIR SERVERHOST SERVERPORT USER [PASSWORD] (TYPE is
+        /// VNCPort or RDP), tunnel-process with the same words but no password (the tunnel in a
+        /// separate process), or disconnect ID.
         /// </summary>
         public static void Execute(string line)
         {
@@ -49,12 +53,46 @@ namespace RemoteControl
                 case "now":
                     RemoteControlMainentance.Instance.ExecuteNow();
                     break;
+                case "tunnel":
+                case "tunnel-process":
+                    Tunnel(command == "tunnel-process", rest.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
+                    break;
+                case "disconnect":
+                    SSHTunnelManager.Instance.Disconnect(int.Parse(rest));
+                    break;
                 case "":
                     break;
                 default:
                     Console.WriteLine("Unknown command: " + command);
                     break;
             }
+        }
+
+        /// <summary>
+        /// Opens a tunnel as the server asks for one, and prints the result.
+        /// </summary>
+        private static void Tunnel(bool useNewProcess, string[] words)
+        {
+            int id = int.Parse(words[0]);
+            RemoteControlType type = (RemoteControlType)Enum.Parse(typeof(RemoteControlType), words[1]);
+            SSHTunnelInfo info = new SSHTunnelInfo();
+            info.TargetHost = words[2];
+            info.TargetPort = int.Parse(words[3]);
+            info.PrivateKeyDirectory = words[4];
+            info.ServerHost = words[5];
+            info.ServerPort = int.Parse(words[6]);
+            info.SSHUsername = words[7];
+            TunnelConnectionResult result;
+            if (useNewProcess)
+            {
+                result = SSHTunnelManager.Instance.Connect(id, type, info, true);
+            }
+            else
+            {
+                info.SSHPassword = words.Length > 8 ? words[8] : null;
+                result = SSHTunnelManager.Instance.Connect(id, type, info);
+            }
+            Console.WriteLine("Tunnel {0}: {1}", id, result);
         }
 
         /// <summary>

@@ -16,6 +16,8 @@ namespace StandIn
             {
                 case "sc.exe":
                     return ServiceControl.Run(args);
+                case "launchpelvero.exe":
+                    return LaunchPelveRo.Run(args);
                 default:
                     Console.Error.WriteLine("No stand-in is played under the name " + name);
                     return 1;

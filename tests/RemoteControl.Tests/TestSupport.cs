@@ -47,7 +47,7 @@ namespace RemoteControl.Tests
         {
             get
             {
-                lock (output)
+                lock (Console.Out) // the lock the synchronized writer takes
                 {
                     return output.ToString();
                 }
