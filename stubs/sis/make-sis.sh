@@ -3,7 +3,8 @@
 # catalog GenericFiles.xml and the files it lists under RemoteControl/, with their real sizes
 # and MD5 checksums.
 #   make-sis.sh OUT_DIR [FILE=VERSION ...]
-# FILE is copied in under its own name. The catalog's one range covers agent versions
+# FILE is copied in under its own name; a stand-in package (.msi) gets VERSION as its
+# ProductVersion. The catalog's one range covers agent versions
 # $RANGE_MIN to $RANGE_MAX (default 1.0.0.0 to 99.0.0.0).
 set -eu
 out=$1; shift
@@ -14,8 +15,10 @@ mkdir -p "$out/RemoteControl"
   echo "  <Range MinimumVersion=\"${RANGE_MIN:-1.0.0.0}\" MaximumVersion=\"${RANGE_MAX:-99.0.0.0}\">"
   for spec in "$@"; do
     file=${spec%=*}; version=${spec##*=}; name=$(basename "$file")
-    cp "$file" "$out/RemoteControl/$name"
-    echo "    <File ResourcePath=\"RemoteControl/$name\" Version=\"$version\" Checksum=\"$(md5sum < "$file" | cut -d' ' -f1)\" Size=\"$(stat -c %s "$file")\" />"
+    copy=$out/RemoteControl/$name
+    cp "$file" "$copy"
+    case $name in *.msi) sed -i "s/^ProductVersion=.*/ProductVersion=$version/" "$copy";; esac
+    echo "    <File ResourcePath=\"RemoteControl/$name\" Version=\"$version\" Checksum=\"$(md5sum < "$copy" | cut -d' ' -f1)\" Size=\"$(stat -c %s "$copy")\" />"
   done
   echo '  </Range>'
   echo '</GenericFiles>'

@@ -16,6 +16,16 @@ namespace StandIn
             {
                 case "sc.exe":
                     return ServiceControl.Run(args);
+                case "msiexec.exe":
+                    return MsiExec.Run(args);
+                case "vncsetup.exe":
+                    return VNCSetup.Install();
+                case "unins000.exe":
+                    return VNCSetup.Uninstall();
+                case "darmconfig.exe":
+                    return DARMConfig.Run(args);
+                case "dotnetfx40_full_setup.exe":
+                    return DotNetSetup.Run(args);
                 default:
                     Console.Error.WriteLine("No stand-in is played under the name " + name);
                     return 1;
