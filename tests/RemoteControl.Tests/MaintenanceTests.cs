@@ -13,12 +13,10 @@ namespace RemoteControl.Tests
     /// </summary>
     public class MaintenanceTests
     {
-        private static readonly string MissingSIS = new Uri(Path.Combine(Path.GetTempPath(), "no-sis-here")).AbsoluteUri;
-
         [Fact]
         public void StartSavesTheConfigAndNowRunsAPassThatReportsBothTools()
         {
-            Program.Execute("config SIS URL=" + MissingSIS);
+            Program.Execute("config SIS URL=" + TestSupport.MissingSIS);
             TestSupport.ForgetReports();
             int mark = TestSupport.Printed.Length;
             TestSupport.Module.Start();
@@ -118,7 +116,7 @@ namespace RemoteControl.Tests
         [Fact]
         public void ACatalogThatCannotBeFetchedIsReportedAsInstallFailedOnce()
         {
-            Program.Execute("config SIS URL=" + MissingSIS);
+            Program.Execute("config SIS URL=" + TestSupport.MissingSIS);
             TestSupport.ForgetReports();
             string first = TestSupport.Pass("ExecuteVNCWatchdog");
             string second = TestSupport.Pass("ExecuteVNCWatchdog");

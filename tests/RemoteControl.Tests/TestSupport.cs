@@ -20,6 +20,11 @@ namespace RemoteControl.Tests
         private static readonly StringBuilder output = new StringBuilder();
         public static readonly string Root;
 
+        /// <summary>
+        /// A file:// SIS URL with nothing behind it.
+        /// </summary>
+        public static readonly string MissingSIS = new Uri(Path.Combine(Path.GetTempPath(), "no-sis-here")).AbsoluteUri;
+
         static TestSupport()
         {
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
@@ -35,6 +40,8 @@ namespace RemoteControl.Tests
             {
                 Root = Path.GetDirectoryName(Root.TrimEnd(Path.DirectorySeparatorChar));
             }
+            // The stand-ins in stubs/bin are found on PATH, as the README's start puts them.
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
         }
 

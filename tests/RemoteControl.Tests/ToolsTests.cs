@@ -15,11 +15,6 @@ namespace RemoteControl.Tests
         private static readonly string Bin = Path.Combine(TestSupport.Root, "stubs", "bin") + "/";
         private static readonly string Msi = TestSupport.Root + "/stubs/sis/RSM.msi=";
 
-        static ToolsTests()
-        {
-            Environment.SetEnvironmentVariable("PATH", Bin + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
-        }
-
         /// <summary>
         /// Points the module at a SIS holding the package and DARMConfig, sets RSM enabled or not,
         /// with upgrades allowed, and returns what an RSM pass printed.

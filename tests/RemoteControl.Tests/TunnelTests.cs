@@ -17,11 +17,6 @@ namespace RemoteControl.Tests
         private const string Keys = "/tmp/rc-sshd/keys";
         private const string Server = " 127.0.0.1 2222 rctunnel";
 
-        static TunnelTests()
-        {
-            Environment.SetEnvironmentVariable("PATH", TestSupport.Root + "/stubs/bin:" + Environment.GetEnvironmentVariable("PATH"));
-        }
-
         public TunnelTests()
         {
             TestSupport.Run("bash", TestSupport.Root + "/stubs/sshd/start-sshd.sh");
@@ -62,7 +57,7 @@ namespace RemoteControl.Tests
             TestSupport.Module.Start();
             try
             {
-                Program.Execute("config SIS URL=" + new Uri(Path.Combine(Path.GetTempPath(), "no-sis-here")).AbsoluteUri);
+                Program.Execute("config SIS URL=" + TestSupport.MissingSIS);
                 Program.Execute("now");
                 TestSupport.WaitFor(mark, "DoWork - end");
                 Program.Execute("tunnel 43 VNCPort 127.0.0.2 " + FreePort() + " " + Keys + Server);
