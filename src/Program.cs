@@ -16,7 +16,14 @@ namespace RemoteControl
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
             {
-                Execute(line);
+                try
+                {
+                    Execute(line);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine("Line \"{0}\" failed: {1}", line.Trim(), e.Message);
+                }
             }
             RemoteControlMainentance.Instance.Stop();
         }

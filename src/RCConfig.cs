@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
 using dradaria.agent.framework.util;
 
 namespace RemoteControl
 {
     /// <summary>
-    /// The module's settings, kept in RCConfig.xml in the cache folder and loaded on first use.
+    /// The module's settings, kept in RCConfig.xml in the cache folder: loaded on first use, and
+    /// written again whenever one of them is set.
     /// </summary>
     public class RCConfig
     {
@@ -14,6 +17,8 @@ namespace RemoteControl
 
         private static readonly object fileLock = new object();
         private static RCConfig instance;
+        private readonly Dictionary<string, object> values = new Dictionary<string, object>();
+        private bool loaded;
 
         /// <summary>
         /// Public for the XML serializer; the module uses Instance.
@@ -40,37 +45,65 @@ namespace RemoteControl
                     if (instance == null)
                     {
                         instance = Load();
+                        instance.loaded = true;
                     }
                     return instance;
                 }
             }
         }
 
-        public bool AllowRCMaintenance { get; set; }
-        public long MaintenaceTimerIntervalSeconds { get; set; }
-        public bool RSMEnabled { get; set; }
-        public bool RSMInitialInstall { get; set; }
-        public bool RSMAllowUpgrade { get; set; }
-        public string RSMVersion { get; set; }
-        public int LastRSMConfigApplied { get; set; }
-        public bool RSM_DisplayTrayIcon { get; set; }
-        public bool RSM_DisableWallpaper { get; set; }
-        public bool RSM_AskPermissionFromUser { get; set; }
-        public bool RSM_AllowRCAfterWarningTimeout { get; set; }
-        public bool RSM_DisplayNotification { get; set; }
-        public bool RSM_DoNotAskPermission { get; set; }
-        public string RSM_WarningText { get; set; }
-        public int RSM_WarningDuration { get; set; }
-        public int RSM_TargetPort { get; set; }
-        public bool VNCEnabled { get; set; }
-        public int LastVNCConfigApplied { get; set; }
-        public bool VNC_DisplayTrayIcon { get; set; }
-        public string VNC_ConnectPriority { get; set; }
-        public bool VNC_RemoveWallpaper { get; set; }
-        public bool VNC_EnableBlankMonitor { get; set; }
-        public string VNC_LockSetting { get; set; }
-        public int VNC_HostPort { get; set; }
-        public string VNCPassword { get; set; }
+        public bool AllowRCMaintenance { get { return Get<bool>(); } set { Set(value); } }
+        public long MaintenaceTimerIntervalSeconds { get { return Get<long>(); } set { Set(value); } }
+        public bool RSMEnabled { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSMInitialInstall { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSMAllowUpgrade { get { return Get<bool>(); } set { Set(value); } }
+        public string RSMVersion { get { return Get<string>(); } set { Set(value); } }
+        public int LastRSMConfigApplied { get { return Get<int>(); } set { Set(value); } }
+        public bool RSM_DisplayTrayIcon { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSM_DisableWallpaper { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSM_AskPermissionFromUser { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSM_AllowRCAfterWarningTimeout { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSM_DisplayNotification { get { return Get<bool>(); } set { Set(value); } }
+        public bool RSM_DoNotAskPermission { get { return Get<bool>(); } set { Set(value); } }
+        public string RSM_WarningText { get { return Get<string>(); } set { Set(value); } }
+        public int RSM_WarningDuration { get { return Get<int>(); } set { Set(value); } }
+        public int RSM_TargetPort { get { return Get<int>(); } set { Set(value); } }
+        public bool VNCEnabled { get { return Get<bool>(); } set { Set(value); } }
+        public int LastVNCConfigApplied { get { return Get<int>(); } set { Set(value); } }
+        public bool VNC_DisplayTrayIcon { get { return Get<bool>(); } set { Set(value); } }
+        public string VNC_ConnectPriority { get { return Get<string>(); } set { Set(value); } }
+        public bool VNC_RemoveWallpaper { get { return Get<bool>(); } set { Set(value); } }
+        public bool VNC_EnableBlankMonitor { get { return Get<bool>(); } set { Set(value); } }
+        public string VNC_LockSetting { get { return Get<string>(); } set { Set(value); } }
+        public int VNC_HostPort { get { return Get<int>(); } set { Set(value); } }
+        public string VNCPassword { get { return Get<string>(); } set { Set(value); } }
+
+        /// <summary>
+        /// A value as last set, or its type's default.
+        /// </summary>
+        private T Get<T>([CallerMemberName] string name = null)
+        {
+            lock (fileLock)
+            {
+                object value;
+                return values.TryGetValue(name, out value) ? (T)value : default(T);
+            }
+        }
+
+        /// <summary>
+        /// Sets a value and, once the file is loaded, writes the file, so that a restart keeps it.
+        /// </summary>
+        private void Set(object value, [CallerMemberName] string name = null)
+        {
+            lock (fileLock)
+            {
+                values[name] = value;
+                if (loaded)
+                {
+                    Save();
+                }
+            }
+        }
 
         private static string FilePath
         {

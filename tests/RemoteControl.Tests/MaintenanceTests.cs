@@ -34,6 +34,16 @@ namespace RemoteControl.Tests
         }
 
         [Fact]
+        public void AMalformedLineIsReportedAndTheStartRunsTheNextLine()
+        {
+            int mark = TestSupport.Printed.Length;
+            Console.SetIn(new StringReader("disconnect seven\nset RSM_TargetPort=5533\nquit\n"));
+            Program.Main(new string[0]);
+            Assert.Contains("Line \"disconnect seven\" failed", TestSupport.Printed.Substring(mark));
+            Assert.Equal(5533, RCConfig.Instance.RSM_TargetPort);
+        }
+
+        [Fact]
         public void PushedConfigItemsChangeTheSettingsOnlyForValidValues()
         {
             Program.Execute("config VNCEnabled=true");

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Win32;
@@ -37,7 +38,7 @@ namespace RemoteControl.Tests
         }
 
         [Fact]
-        public void AnRsmPassOnACleanMachineInstallsTheCatalogsRsmAndAppliesTheDarmConfigOptions()
+        public void AnRsmPassOnACleanMachineInstallsTheCatalogsRsmAppliesTheDarmConfigOptionsAndARestartKeepsThem()
         {
             RSMPass(false, Msi + "6.5.0.0");
             Program.Execute("rsm RSM_TargetPort=5599");
@@ -49,6 +50,10 @@ namespace RemoteControl.Tests
                 Assert.Equal("5599", settings.GetValue("Port"));
                 Assert.Equal("1", settings.GetValue("ALLOWLOOPBACK"));
             }
+            // A restart loads the settings afresh from Cache/RCConfig.xml.
+            typeof(RCConfig).GetField("instance", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            Assert.False(RCConfig.Instance.RSMInitialInstall);
+            Assert.Equal(5599, RCConfig.Instance.RSM_TargetPort);
         }
 
         [Fact]
@@ -106,8 +111,8 @@ namespace RemoteControl.Tests
             TestSupport.Run(Bin + "VNCSetup.EXE", "/VERYSILENT /NORESTART");
             Assert.Contains("ServerProxy.ComponentStatusUpdate: VNC | VNC_Version=1.0.0.0", VNCPass(false));
             // Enabled, the module takes over the VNC it finds; disabled again, it removes it.
-            VNCPass(true);
-            VNCPass(false);
+            Assert.Contains("VNC already installed at version: 1.0.0.0", VNCPass(true));
+            Assert.Contains("VNC | VNC_InstallStatus=Uninstalled | VNC_Version=" + Environment.NewLine, VNCPass(false));
         }
     }
 }
