@@ -18,7 +18,6 @@ namespace RemoteControl
         private static readonly object fileLock = new object();
         private static RCConfig instance;
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-        private bool loaded;
 
         /// <summary>
         /// Public for the XML serializer; the module uses Instance.
@@ -45,7 +44,6 @@ namespace RemoteControl
                     if (instance == null)
                     {
                         instance = Load();
-                        instance.loaded = true;
                     }
                     return instance;
                 }
@@ -91,14 +89,14 @@ namespace RemoteControl
         }
 
         /// <summary>
-        /// Sets a value and, once the file is loaded, writes the file, so that a restart keeps it.
+        /// Sets a value and, once this is the loaded Instance, writes the file, so that a restart keeps it.
         /// </summary>
         private void Set(object value, [CallerMemberName] string name = null)
         {
             lock (fileLock)
             {
                 values[name] = value;
-                if (loaded)
+                if (instance == this)
                 {
                     Save();
                 }
