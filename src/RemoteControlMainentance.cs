@@ -1628,9 +1628,9 @@ namespace RemoteControl
                                 {
                                     logger.Info("VNC Configuration applied OK.");
                                 }
+                                // Update last configuration id applied property
+                                RCConfig.Instance.LastVNCConfigApplied = LastConfigApplied;
                             }
-                            // Update last configuration id applied property
-                            RCConfig.Instance.LastVNCConfigApplied = LastConfigApplied;
                         }
                         else
                         {

@@ -70,6 +70,7 @@ namespace RemoteControl
                     }
                     catch
                     { }
+                    p.Dispose();
                 }
 
                 ProcessStartInfo procInfo = new ProcessStartInfo();
@@ -88,18 +89,25 @@ namespace RemoteControl
                 {
                     return false;
                 }
+                // stderr is drained in the background, so that the process never blocks on it.
+                proc.BeginErrorReadLine();
 
                 String line;
                 // Reads stdout until a line containing "Tunnel Connected" appears. If the process
                 // ends without printing it, ReadLine returns null and the launch counts as failed.
-                // Once the marker is found, the rest of stdout is no longer read.
+                // Once the marker is found, the rest of stdout is drained in the background.
                 while ((line = proc.StandardOutput.ReadLine()) != null)
                 {
                     if (line.Contains("Tunnel Connected"))
                     {
                         processIsRunning = true;
+                        proc.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
                         break;
                     }
+                }
+                if (!processIsRunning)
+                {
+                    proc.Dispose();
                 }
 
 

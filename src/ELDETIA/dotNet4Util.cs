@@ -91,8 +91,8 @@ namespace RemoteControl.ELDETIA
                 logger.InfoFormat("Install () Exitcode:{0} Message:{1}", returnInfo.ExitCode, returnInfo.ExitMessage);
 
             Console.WriteLine("Before Launch waitForCompletion");
-            // Blocks until the Exited event fires; if the process failed to start, that event
-            // never fires and this wait does not return.
+            // Blocks until the Exited event fires; if the process failed to start, there is no
+            // process to wait for and this returns at once.
             if (waitForCompletion)
                 WaitForCompletion();
 
@@ -137,8 +137,9 @@ namespace RemoteControl.ELDETIA
             lock (processLocker)
             {
                 // Loops because Monitor.Wait can return before the flag is set; the flag is
-                // re-checked under the lock each time.
-                while (!finished)
+                // re-checked under the lock each time. With no process started, no Exited event
+                // would come, so there is nothing to wait for.
+                while (!finished && exeProcess != null)
                 {
                     Console.WriteLine("WaitForCompletion on loop");
                     Monitor.Wait(processLocker);
@@ -158,6 +159,10 @@ namespace RemoteControl.ELDETIA
             // Collects every uninstall entry whose values match the display name; an entry whose
             // key ends in "}" (a product code) is preferred over the first match.
             List<RegPath> paths = RegistryUtil.GetValueValuePaths(uninstallRegistryHive, name);
+            if (uninstallRegistryHive != null)
+            {
+                uninstallRegistryHive.Close();
+            }
 
             if (paths.Count > 0)
             {
@@ -220,7 +225,7 @@ namespace RemoteControl.ELDETIA
             {
                 Net4InstallerProcessReturnInfo processInfoF = Remove(UNINSTALL, "Microsoft .NET Framework 4 Extended");
                 // Waits for the Exited event of the process started by Remove; if Remove found
-                // nothing to run, no such event fires.
+                // nothing to run, there is nothing to wait for.
                 WaitForCompletion();
 
                 if (processInfoF.ExitCode != 0)
@@ -296,6 +301,7 @@ namespace RemoteControl.ELDETIA
                 // If value was not found return 0       
                 if (objRegVal == null)
                 {
+                    localKey.Close();
                     strRegError = "Cannot open the specified value";
                     return 0;
                 }
@@ -310,6 +316,10 @@ namespace RemoteControl.ELDETIA
             // Intercept any errors generated while attempting to access the registry      
             catch (Exception exRegErr)
             {
+                if (localKey != null)
+                {
+                    localKey.Close();
+                }
                 strRegError = exRegErr.Message;
                 return 0;
             }
@@ -402,7 +412,7 @@ namespace RemoteControl.ELDETIA
 
                 if (exeProcess.Start() == false)
                 {
-
+                    exeProcess = null;
                     return new Net4InstallerProcessReturnInfo(-3, "", "Failed to start process.");
                 }
 
@@ -465,6 +475,7 @@ namespace RemoteControl.ELDETIA
             {
                 if (logger.IsInfoEnabled)
                     logger.ErrorFormat("ExecuteProcess: Failed:: {0}", ex);
+                exeProcess = null;
                 // On an exception ExitCode is -3 and the exception text goes to ErrorOutput.
                 processReturnInfo = new Net4InstallerProcessReturnInfo(-1, -3, hasExited, "", ex.Message);
             }

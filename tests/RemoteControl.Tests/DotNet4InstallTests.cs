@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using RemoteControl.ELDETIA;
 using Xunit;
@@ -35,6 +36,16 @@ namespace RemoteControl.Tests
             string missing = new Uri(Path.Combine(Path.GetTempPath(), "no-such-setup.exe")).AbsoluteUri;
             Assert.Equal(-4, new DotNet4Install(missing, true).Install().ExitCode);
             Assert.Null(Registry.LocalMachine.OpenSubKey(FULL));
+        }
+
+        [Fact]
+        public void AnInstallerThatCannotStartGivesMinus3WithoutWaitingForIt()
+        {
+            string notASetup = Path.Combine(Path.GetTempPath(), "not-a-setup.exe");
+            File.WriteAllText(notASetup, "not a setup");
+            Task<Net4InstallerProcessReturnInfo> install = Task.Run(() => new DotNet4Install(new Uri(notASetup).AbsoluteUri, true).Install());
+            Assert.True(install.Wait(30000));
+            Assert.Equal(-3, install.Result.ExitCode);
         }
     }
 }

@@ -104,6 +104,27 @@ namespace RemoteControl.Tests
         }
 
         [Fact]
+        public void AVncConfigurationThatFailsIsAppliedOnTheNextPass()
+        {
+            VNCPass(true);
+            Program.Execute("vnc VNC_HostPort=5902");
+            // The VNC settings key can't be written while a file stands in its place.
+            string key = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") ?? "/etc/mono/registry", "LocalMachine/software/orl/winvnc3/default");
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\ORL\WinVNC3\Default", false);
+            File.WriteAllText(key, "");
+            try
+            {
+                Assert.Contains("Error setting VNC Configuration.", VNCPass(true));
+            }
+            finally
+            {
+                File.Delete(key);
+            }
+            Assert.Contains("VNC Configuration applied OK.", VNCPass(true));
+            Assert.Equal(5902, Registry.LocalMachine.OpenSubKey(@"SOFTWARE\ORL\WinVNC3\Default").GetValue("PortNumber"));
+        }
+
+        [Fact]
         public void VncDisabledUninstallsOnlyWhatTheAgentInstalled()
         {
             VNCPass(true);

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace RemoteControl.Tests
@@ -111,6 +112,37 @@ namespace RemoteControl.Tests
                     {
                     }
                 }
+            }
+        }
+
+        [Fact]
+        public void ASeparateTunnelProcessThatWritesMuchOnBothStreamsIsNotBlocked()
+        {
+            // A tunnel process that writes more than a pipe holds to stderr before it connects,
+            // and to stdout after, then leaves a file behind.
+            string folder = Path.Combine(Path.GetTempPath(), "rc-chatty");
+            Directory.CreateDirectory(folder);
+            File.Delete(Path.Combine(folder, "drained"));
+            File.WriteAllText(Path.Combine(folder, "LaunchPelveRo.exe"), "#!/bin/sh\nhead -c 200000 /dev/zero >&2\necho Tunnel Connected\nhead -c 200000 /dev/zero\ntouch \"$(dirname \"$1\")/drained\"\n");
+            TestSupport.Run("chmod", "+x " + Path.Combine(folder, "LaunchPelveRo.exe"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+            try
+            {
+                int mark = TestSupport.Printed.Length;
+                Task connect = Task.Run(() => Program.Execute("tunnel-process 46 VNCPort 127.0.0.2 1 " + folder + Server));
+                Assert.True(connect.Wait(30000));
+                Assert.Contains("Tunnel 46: Success", TestSupport.Printed.Substring(mark));
+                DateTime end = DateTime.Now.AddSeconds(10);
+                while (!File.Exists(Path.Combine(folder, "drained")) && DateTime.Now < end)
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.True(File.Exists(Path.Combine(folder, "drained")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
             }
         }
 
