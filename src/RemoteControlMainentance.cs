@@ -632,8 +632,6 @@ namespace RemoteControl
 
         private void DownloadRSMConfigTool()
         {
-            string destination = Utility.GetTempFolder();
-            GenericFilesXml genericFilesXml = new GenericFilesXml(destination);
             GenericFilesRange range = GetSISRange(new Version("7.2.0.0"));
             GenericFile darmConfig = range.GenericFilesGet("DARMConfig.exe");
             FileDescription fdDARMConfig = new FileDescription(darmConfig.ResourcePath);
@@ -879,8 +877,7 @@ namespace RemoteControl
 			if (CompareDictionary(dict1, dict2))
 			{
 				// Dictionaries are the same... check if LastSubmit is more than X time old.
-				TimeSpan ts = new TimeSpan();
-				ts = System.DateTime.Now.Subtract(LastSubmitTime);
+				TimeSpan ts = System.DateTime.Now.Subtract(LastSubmitTime);
 				if (ts.TotalHours > 23)
 				{
 					return true;
@@ -1787,7 +1784,7 @@ namespace RemoteControl
             {
                 if (logger.IsInfoEnabled)
                 {
-                    logger.Info("Component Status Update Data:"); ;
+                    logger.Info("Component Status Update Data:");
                 }
                 foreach (KeyValuePair<string, string> pair in componentUpdateData.GetValues())
                 {
@@ -1954,14 +1951,10 @@ namespace RemoteControl
                 switch (key)
                 {
                     case KEY_RSM_ENABLED:
-                        GetBoolConfigItemHandler getRSMEnabled = new GetBoolConfigItemHandler(GetRSMEnabled);
-                        SetBoolConfigItemHandler setRSMEnabled = new SetBoolConfigItemHandler(SetRSMEnabled);
-                        DealWithBooleanConfigItem(key, value, getRSMEnabled, setRSMEnabled);
+                        DealWithBooleanConfigItem(key, value, GetRSMEnabled, SetRSMEnabled);
                         break;
                     case KEY_VNC_ENABLED:
-                        GetBoolConfigItemHandler getVNCEnabled = new GetBoolConfigItemHandler(GetVNCEnabled);
-                        SetBoolConfigItemHandler setVNCEnabled = new SetBoolConfigItemHandler(SetVNCEnabled);
-                        DealWithBooleanConfigItem(key, value, getVNCEnabled, setVNCEnabled);
+                        DealWithBooleanConfigItem(key, value, GetVNCEnabled, SetVNCEnabled);
                         break;
                     case KEY_RSM_UPGRADE_STATUS:
                         if (string.IsNullOrEmpty(value))
