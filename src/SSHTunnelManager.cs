@@ -243,7 +243,7 @@ namespace RemoteControl
 
                     if (logger.IsWarnEnabled) logger.Warn("Attempting to connect using key...");
 
-                    TunnelConnectionResult result = (tunnel.Connect(AuthenticationMode.Key));
+                    TunnelConnectionResult result = tunnel.Connect(AuthenticationMode.Key);
                     if (result == TunnelConnectionResult.Success)
                     {
                         if (logger.IsInfoEnabled) logger.Info("Succesfully connected using key.");
@@ -268,7 +268,7 @@ namespace RemoteControl
 
                         if (logger.IsWarnEnabled) logger.Warn("Attempting to connect using password...");
 
-                        result = (tunnel.Connect(AuthenticationMode.Password));
+                        result = tunnel.Connect(AuthenticationMode.Password);
                         if (result == TunnelConnectionResult.Success)
                         {
                             if (logger.IsInfoEnabled) logger.Info("Succesfully connected using password.");

@@ -335,7 +335,7 @@ namespace RemoteControl.ELDETIA
         /// Runs on a thread-pool thread once the process exits; it sets the flag and wakes
         /// WaitForCompletion.
         /// </summary>
-        private void ExitHandler(Object sendingProcess, System.EventArgs outLine)
+        private void ExitHandler(Object sendingProcess, System.EventArgs e)
         {
             try
             {
@@ -349,7 +349,7 @@ namespace RemoteControl.ELDETIA
                     logger.DebugFormat("exeProcess.ExitCode:{0}", exeProcess.ExitCode);
 
                 if (logger.IsInfoEnabled)
-                    logger.Info("Exited:" + outLine.ToString());
+                    logger.Info("Exited:" + e.ToString());
                 // The flag is set and the waiter pulsed under the lock, so the wake-up cannot be
                 // lost between the waiter's check and its Wait.
                 lock (processLocker)
