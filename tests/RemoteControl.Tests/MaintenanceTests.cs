@@ -46,6 +46,7 @@ namespace RemoteControl.Tests
         [Fact]
         public void PushedConfigItemsChangeTheSettingsOnlyForValidValues()
         {
+            Assert.NotNull(TestSupport.Module); // made before the first line, as the start makes it
             Program.Execute("config VNCEnabled=true");
             Program.Execute("config VNCEnabled=maybe");
             Assert.True(RCConfig.Instance.VNCEnabled);

@@ -43,12 +43,11 @@ namespace RemoteControl.Tests
             // The stand-ins in stubs/bin are found on PATH, as the README's start puts them.
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Root, "stubs", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             Console.SetOut(TextWriter.Synchronized(new StringWriter(output)));
+            // The module exists, its config handlers registered, before the first line, as the start makes it.
+            Module = RemoteControlMainentance.Instance;
         }
 
-        public static RemoteControlMainentance Module
-        {
-            get { return RemoteControlMainentance.Instance; }
-        }
+        public static readonly RemoteControlMainentance Module;
 
         public static string Printed
         {
